@@ -96,6 +96,10 @@ float2 getWarpedCoordinate(float2 pt,
         if (disc < 0.0)
             return float2(0, 0);
         u = (-bCoeff + sqrt(disc)) / (2.0 * aCoeff);
+        // The root inside the quad is the other one when the quad's rows run the other way round.
+        float u2 = (-bCoeff - sqrt(disc)) / (2.0 * aCoeff);
+        if ((u < 0.0 || u > 1.0) && u2 >= 0.0 && u2 <= 1.0)
+            u = u2;
     }
 
     float denominator = dx2 + dx3 * u;

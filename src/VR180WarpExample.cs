@@ -28,7 +28,7 @@ namespace VR180UtilityWin
             };
 
             // The output is always 4096 by 2048 whatever the input size.
-            using var result = processor.ProcessImage(inputBitmap, controlPoints, 3, 3, 4096, 2048);
+            using var result = processor.ProcessImage(inputBitmap, controlPoints, 2, 2, 4096, 2048);
             result.Save(outputPath);
         }
     }

@@ -38,6 +38,7 @@ namespace VR180UtilityWin
             modeBox.Items.AddRange(new object[] { "Text", "Image", "Spatial image (left-right side by side)" });
             modeBox.SelectedIndex = 0;
             outputWidth.DecimalPlaces = outputHeight.DecimalPlaces = 0;
+            outputWidth.Increment = outputHeight.Increment = 1;
 
             var panel = new FlowLayoutPanel { Dock = DockStyle.Left, Width = 240, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true };
             panel.Controls.Add(new Label { Text = "Overlay", AutoSize = true });

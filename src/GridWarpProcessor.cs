@@ -388,9 +388,11 @@ void CSMain(uint3 id : SV_DispatchThreadID)
         {
             context.ComputeShader.Set(computeShader);
             context.ComputeShader.SetShaderResource(0, inputSRV);
-            // These views are created fresh on each call and are not kept in a field.
-            context.ComputeShader.SetShaderResource(1, new ShaderResourceView(device, controlPointsBuffer));
-            context.ComputeShader.SetShaderResource(2, new ShaderResourceView(device, gridSizeBuffer));
+            // These views are created fresh on each call and are released after the dispatch.
+            var controlPointsSRV = new ShaderResourceView(device, controlPointsBuffer);
+            var gridSizeSRV = new ShaderResourceView(device, gridSizeBuffer);
+            context.ComputeShader.SetShaderResource(1, controlPointsSRV);
+            context.ComputeShader.SetShaderResource(2, gridSizeSRV);
             context.ComputeShader.SetUnorderedAccessView(0, outputUAV);
 
             var samplerDesc = new SharpDX.Direct3D11.SamplerStateDescription
@@ -411,6 +413,8 @@ void CSMain(uint3 id : SV_DispatchThreadID)
             int threadGroupsY = (height + 15) / 16;
             context.Dispatch(threadGroupsX, threadGroupsY, 1);
             samplerState.Dispose();
+            controlPointsSRV.Dispose();
+            gridSizeSRV.Dispose();
         }
 
         /// <summary>

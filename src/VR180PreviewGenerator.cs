@@ -58,7 +58,7 @@ namespace VR180UtilityWin
 
                     for (int eye = 0; eye <= 1; eye++)
                     {
-                        Bitmap croppedImage = CropOverlayForEye(overlayImg, eye);
+                        using Bitmap croppedImage = CropOverlayForEye(overlayImg, eye);
                         float[] controlPoints = GenerateControlPointsForEye(
                             croppedImage, eye, planeWidth, planeHeight, distance,
                             0.0f, 0.0f, 0.0f, 0.0f, 0.0f,
@@ -187,6 +187,11 @@ namespace VR180UtilityWin
                 // Only this path disposes buffer. The early returns hand buffer itself to the
                 // caller.
                 buffer.Dispose();
+                // A text bitmap was made here; an image given by the caller stays the caller's.
+                if (textureSource != overlayImg)
+                {
+                    textureSource.Dispose();
+                }
                 return output;
             }
         }

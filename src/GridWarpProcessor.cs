@@ -9,7 +9,6 @@ using Buffer = SharpDX.Direct3D11.Buffer;
 using Device = SharpDX.Direct3D11.Device;
 using MapFlags = SharpDX.Direct3D11.MapFlags;
 using Rectangle = System.Drawing.Rectangle;
-using DataStream = SharpDX.DataStream;
 using DataBox = SharpDX.DataBox;
 
 namespace VR180UtilityWin

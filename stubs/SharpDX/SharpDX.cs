@@ -35,9 +35,6 @@ namespace SharpDX
         public IntPtr DataPointer;
         public int RowPitch;
     }
-
-    /// <summary>Named only in a using alias.</summary>
-    public class DataStream { }
 }
 
 namespace SharpDX.Direct3D

@@ -18,7 +18,7 @@ namespace VR180UtilityWin
         /// Total spacing between the two eyes, in scene units. Each eye is shifted by half of it.
         /// </summary>
         private const float EyeSeparation = 6.0f / 100.0f;
-        private const float PI = 3.14159265f;
+        private const float PI = (float)Math.PI;
 
         /// <summary>
         /// The overlay is expected to already hold both eye views side by side. No offset or

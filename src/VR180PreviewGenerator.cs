@@ -225,13 +225,13 @@ namespace VR180UtilityWin
 
                     float gridWidth = planeWidth / gridCol;
                     float gridHeight = planeHeight / gridRow;
-                    float gridPixelWidth = gridWidth / 2.0f;
-                    float gridPixelHeight = gridHeight / 2.0f;
+                    float halfGridWidth = gridWidth / 2.0f;
+                    float halfGridHeight = gridHeight / 2.0f;
 
                     // Every vertex is shifted half a cell toward +x and +y. For example, with
                     // width 1 and 4 columns, column 0 sits at -0.375 and column 4 at 0.625.
-                    float px = ((-planeWidth / 2.0f) + (col * gridWidth) + gridPixelWidth);
-                    float py = ((-planeHeight / 2.0f) + (row * gridHeight) + gridPixelHeight);
+                    float px = ((-planeWidth / 2.0f) + (col * gridWidth) + halfGridWidth);
+                    float py = ((-planeHeight / 2.0f) + (row * gridHeight) + halfGridHeight);
                     float pz = 0.0f;
 
                     // Rotation
